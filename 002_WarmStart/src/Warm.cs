@@ -47,7 +47,7 @@ namespace WarmStart
         void Update()
         {
             if (HighLogic.LoadedScene != GameScenes.LOADING) return;
-            Models.Step();
+            if (Models.Busy) Models.Step();
             Cubes.Place();
         }
 

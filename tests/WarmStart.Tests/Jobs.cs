@@ -64,6 +64,11 @@ public class Jobs
     public void Look_ups_by_table_agree_with_the_game_through_flag_swaps_and_are_put_away_when_they_do_not()
     {
         using var game = new Game(4);
+        game.Run();
+        // a part's record gone stale is the game's to find and stamp again
+        File.SetLastWriteTime(game.Folder + "GameData/Extra/p0/part.cfg", DateTime.Now.AddMinutes(1));
+        Assert.Equal(new[] { "DragCubeSystem: Creating drag cubes for part 'extra0'" }, game.Run().Split('\n').Where(l => l.StartsWith("DragCubeSystem")));
+
         game.Settings("tablecheck = all\n");
         game.Write("GameData/Flags/swaps.cfg", "FLAG_SWAP\n{\n\tfrom = Flags/old\n\tto = Squad/Parts/Shared/metal\n}\n");
         game.Write("GameData/Flags/flag.mu", "flag\ncloth in=flag mesh=1,1,0.1 look=Flag:Flags/old\n");
