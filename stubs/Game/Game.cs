@@ -10,7 +10,7 @@ using UnityEngine;
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, MainMenu = 2 }
+    public enum Startup { Instantly = -2 }
     public Startup startup;
     public bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
