@@ -32,8 +32,8 @@ namespace WarmStart
                     foreach (string line in File.ReadAllLines(file))
                     {
                         int eq = line.IndexOf('=');
-                        if (eq <= 0 || line.Substring(0, eq).Trim().Length == 0) continue;
-                        settings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                        string key = eq < 0 ? "" : line.Substring(0, eq).Trim();
+                        if (key.Length > 0) settings[key] = line.Substring(eq + 1).Trim();
                     }
             }
             string value;

@@ -28,13 +28,10 @@ namespace UnityEngine
 
         internal Object Clone() { return (Object)MemberwiseClone(); }
 
+        // Only game objects are copied here: nothing asks for a copy of anything else.
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is Component c) return (T)(Object)Copy(c.gameObject, null).GetComponents<Component>()[c.gameObject.components.IndexOf(c)];
-            if (original is GameObject g) return (T)(Object)Copy(g, null);
-            var o = (T)original.Clone();
-            o.name = original.name + "(Clone)";
-            return o;
+            return (T)(Object)Copy((GameObject)(Object)original, null);
         }
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
