@@ -540,7 +540,7 @@ namespace WarmStartHarmony
 			var r = t.gameObject.GetComponent<Renderer>();
 			if (r != null)
 			{
-				var m = r.material;   // the copy Unity hands for asking
+				var m = r.materials;   // the copies Unity hands for asking
 			}
 			for (var i = 0; i < t.childCount; i++) OwnMaterials(t.GetChild(i));
 		}

@@ -18,6 +18,7 @@ namespace WarmStartHarmony
         private static MethodInfo getter, ask, answered;
         private static int asked, checkedTimes;
         private static bool broken, patched, back, putBack;
+        private static EventData<GameScenes>.OnEvent heard;
 
         public static void Begin(Harmony h)
         {
@@ -30,15 +31,16 @@ namespace WarmStartHarmony
             h.Patch(getter, prefix: new HarmonyMethod(ask), postfix: new HarmonyMethod(answered));
             harmony = h;
             patched = true;
-            GameEvents.onLevelWasLoaded.Add(new Menu().Heard);
+            GameEvents.onLevelWasLoaded.Add(heard = new Menu().Heard);
         }
 
         /// <summary>At the first scene after the loading screen, both patches are taken out of the
-        /// getter, once.</summary>
+        /// getter, once, and the listener with them.</summary>
         static void Loaded(GameScenes scene)
         {
             if (back || scene == GameScenes.LOADING) return;
             back = true;
+            GameEvents.onLevelWasLoaded.Remove(heard);
             try
             {
                 harmony.Unpatch(getter, ask);

@@ -57,6 +57,7 @@ namespace WarmStart
         {
             if (through || scene == GameScenes.LOADING) return;
             through = true;
+            GameEvents.onLevelWasLoaded.Remove(Loaded);
             Models.Through();
             Cubes.Keep();
             if (Companion.IconsKeep != null) Companion.IconsKeep();

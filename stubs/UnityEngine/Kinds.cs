@@ -81,15 +81,16 @@ namespace UnityEngine
             set { sharedMaterials = new[] { value }; }
         }
 
-        // The renderer's own copy of its first material, made at the first ask, as Unity hands it.
-        public Material material
+        // The renderer's own copies of its materials, made at the first ask, as Unity hands them.
+        public Material[] materials
         {
             get
             {
-                if (!ownMaterial && sharedMaterial != null)
-                    sharedMaterials[0] = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
+                if (!ownMaterial)
+                    for (int i = 0; i < sharedMaterials.Length; i++)
+                        if (sharedMaterials[i] != null) sharedMaterials[i] = new Material(sharedMaterials[i]) { name = sharedMaterials[i].name + " (Instance)" };
                 ownMaterial = true;
-                return sharedMaterial;
+                return sharedMaterials;
             }
         }
 

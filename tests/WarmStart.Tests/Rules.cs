@@ -124,6 +124,18 @@ public class Rules
     }
 
     [Fact]
+    public void A_variants_model_is_given_its_own_copy_of_every_material()
+    {
+        var model = new GameObject("model");
+        var looks = model.AddComponent<MeshRenderer>();
+        var shader = Shader.Find("Standard");
+        var theirs = new[] { new Material(shader), new Material(shader) };
+        looks.sharedMaterials = (Material[])theirs.Clone();
+        Call(Companion, "WarmStartHarmony.Icons", "OwnMaterials", model.transform);
+        Assert.DoesNotContain(looks.sharedMaterials, m => theirs.Contains(m));
+    }
+
+    [Fact]
     public void What_earlier_starts_learnt_of_the_icons_is_recalled_only_for_an_unchanged_assembly()
     {
         KSPUtil.ApplicationRootPath = Directory.CreateTempSubdirectory("warmstart").FullName + "/";
@@ -160,6 +172,18 @@ public class Rules
         Assert.True(Ask(out _, out _));
         Assert.StartsWith("Words looked up once were put away this session: for \"#t\" the table said \"Fuel Tank\" and the localiser \"Tank\".",
             (string)Call(Companion, "WarmStartHarmony.Words", "Report"));
+    }
+
+    [Fact]
+    public void No_flight_while_loading_stops_listening_once_the_getter_is_the_games_again()
+    {
+        var heard = (List<EventData<GameScenes>.OnEvent>)typeof(EventData<GameScenes>).GetField("heard", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(GameEvents.onLevelWasLoaded);
+        HighLogic.LoadedScene = GameScenes.LOADING;
+        Call(Companion, "WarmStartHarmony.NoFlightYet", "Begin", new HarmonyLib.Harmony("WarmStart.Tests"));
+        Assert.Single(heard);
+        HighLogic.LoadedScene = GameScenes.MAINMENU;
+        GameEvents.onLevelWasLoaded.Fire(GameScenes.MAINMENU);
+        Assert.Empty(heard);
     }
 
     [Fact]
