@@ -386,7 +386,6 @@ public class GameDatabase : LoadingSystem
         {
             var t = databaseTexture.FirstOrDefault(i => string.Equals(i.name, url, StringComparison.OrdinalIgnoreCase));
             if (t != null) return t;
-            if (!flagSwaps.ContainsKey(url)) return null;
         }
         return null;
     }

@@ -75,12 +75,6 @@ namespace UnityEngine
         public Material[] sharedMaterials = new Material[0];
         private bool ownMaterial;
 
-        public Material sharedMaterial
-        {
-            get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; }
-            set { sharedMaterials = new[] { value }; }
-        }
-
         // The renderer's own copies of its materials, made at the first ask, as Unity hands them.
         public Material[] materials
         {
