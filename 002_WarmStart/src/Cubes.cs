@@ -227,18 +227,18 @@ namespace WarmStart
         // their modules.
         private static string Libraries()
         {
-            List<string> specimen = new List<string>();
+            List<string> ids = new List<string>();
             foreach (AssemblyLoader.LoadedAssembly lib in AssemblyLoader.loadedAssemblies)
             {
                 if (lib == null || lib.assembly == null) continue;
                 // The module version id differs with each build of an assembly. The name stands in
                 // when it cannot be read.
-                try { specimen.Add(lib.assembly.ManifestModule.ModuleVersionId.ToString("N")); }
-                catch (Exception) { specimen.Add(lib.name ?? "?"); }
+                try { ids.Add(lib.assembly.ManifestModule.ModuleVersionId.ToString("N")); }
+                catch (Exception) { ids.Add(lib.name ?? "?"); }
             }
             // Sorted, so that the order in which the programs load does not change the sum.
-            specimen.Sort(StringComparer.Ordinal);
-            return Sum(string.Join(" ", specimen.ToArray()));
+            ids.Sort(StringComparer.Ordinal);
+            return Sum(string.Join(" ", ids.ToArray()));
         }
 
         private static string Parts(int n) { return n + (n == 1 ? " part" : " parts"); }
@@ -342,17 +342,16 @@ namespace WarmStart
             if (!looked) return;
             if (!File.Exists(Game)) return;
 
-            Stopwatch first = Stopwatch.StartNew();
-            string xml = File.ReadAllText(Game);
-            List<Record> blocks;
-            string ourRecord;
-            blocks = Blocks(xml, out ourRecord);
+            Stopwatch all = Stopwatch.StartNew();
+            string text = File.ReadAllText(Game);
+            string head;
+            List<Record> blocks = Blocks(text, out head);
             // A record without a PART_DATABASE block, or not laid out as the game writes, is not
             // kept.
-            if (blocks == null || ourRecord == null) return;
+            if (blocks == null || head == null) return;
 
             // The check: the cubes held back this start, against what the game computed for itself.
-            int checked_ = 0;
+            int agreed = 0;
             string disagreed = null;
             if (held.Count > 0)
             {
@@ -363,7 +362,7 @@ namespace WarmStart
                     string made;
                     // A held part that the game did not write is neither counted nor failed.
                     if (!computed.TryGetValue(sample.Key, out made)) continue;
-                    if (Alike(sample.Value, made)) checked_++;
+                    if (Alike(sample.Value, made)) agreed++;
                     else if (disagreed == null) disagreed = sample.Key;
                 }
             }
@@ -378,14 +377,14 @@ namespace WarmStart
                 return;
             }
 
-            string gameDoing = Sum(xml);
+            string gameIs = Sum(text);
             // The kept file is rewritten only when the game's record differs from the one last
             // kept.
-            if (gameDoing != GameWas())
+            if (gameIs != GameWas())
             {
-                Dictionary<string, Record> kept; string keptVersion, keptLibraries;
-                kept = Mined(out keptVersion, out keptLibraries);
-                StringBuilder laid = new StringBuilder(xml.Length + blocks.Count * 48);
+                string gameWas, keptLibraries;
+                Dictionary<string, Record> kept = Mined(out gameWas, out keptLibraries);
+                StringBuilder laid = new StringBuilder(text.Length + blocks.Count * 48);
                 int count = 0;
                 int unstated = 0;
                 foreach (Record record in blocks)
@@ -394,15 +393,15 @@ namespace WarmStart
                     if (record.Text.IndexOf("\tDRAG_CUBE\n", StringComparison.Ordinal) < 0) continue;
                     // The mark made this start, or else the kept one, when the kept cubes are the
                     // same as the game's.
-                    string cubes = marks != null ? marks.Made(record.Url) : null;
+                    string mark = marks != null ? marks.Made(record.Url) : null;
                     Record last;
                     // A kept mark is reused only when the game's cubes are the very text kept with
                     // it. Otherwise the mark would vouch for cubes it was never made with.
-                    if (cubes == null && kept.TryGetValue(record.Url, out last) && last.Text == record.Text) cubes = last.Key;
+                    if (mark == null && kept.TryGetValue(record.Url, out last) && last.Text == record.Text) mark = last.Key;
                     // A part with no mark that still exists is counted, so the kept file is
                     // flagged as not whole. Parts that are gone are left out without a count.
-                    if (cubes == null) { if (marks == null || marks.Has(record.Url)) unstated++; continue; }
-                    laid.Append("#part ").Append(record.Url).Append('\t').Append(cubes).Append('\n');
+                    if (mark == null) { if (marks == null || marks.Has(record.Url)) unstated++; continue; }
+                    laid.Append("#part ").Append(record.Url).Append('\t').Append(mark).Append('\n');
                     laid.Append(record.Text);
                     count++;
                 }
@@ -410,14 +409,14 @@ namespace WarmStart
                 // The "#game" line must come first, for GameWas reads only the first line. "not
                 // whole" never equals a sum, so the next start hands over again and marks the
                 // parts left out here.
-                Replace(Mine, "#game " + (unstated > 0 ? "not whole" : gameDoing) + "\n#libraries " + Libraries() + "\n" + laid);
-                Warm.Log("the drag cubes of " + Parts(count) + " kept, each with the mark of what the part is made from" + (unstated > 0 ? "; " + unstated + " more at the next start" : "") + " (" + first.ElapsedMilliseconds + " ms)");
+                Replace(Mine, "#game " + (unstated > 0 ? "not whole" : gameIs) + "\n#libraries " + Libraries() + "\n" + laid);
+                Warm.Log("the drag cubes of " + Parts(count) + " kept, each with the mark of what the part is made from" + (unstated > 0 ? "; " + unstated + " more at the next start" : "") + " (" + all.ElapsedMilliseconds + " ms)");
             }
             marks = null;
             if (held.Count > 0)
             {
-                Report += " The check: the game made the cubes of " + checked_ + " of them again, and they came out as they were kept.";
-                Warm.Log("the check: the drag cubes of " + Parts(checked_) + ", made again by the game, came out as they were kept");
+                Report += " The check: the game made the cubes of " + agreed + " of them again, and they came out as they were kept.";
+                Warm.Log("the check: the drag cubes of " + Parts(agreed) + ", made again by the game, came out as they were kept");
             }
             held.Clear();
         }
