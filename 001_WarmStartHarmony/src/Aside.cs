@@ -26,7 +26,7 @@ namespace WarmStartHarmony {
             // A prefix on its check of whether its preloading patch is to be applied; once the expansions are
             // handed, the check says it is not.
             new Harmony(Id).Patch(
-                m, new HarmonyMethod(typeof(Aside).GetMethod("Held", BindingFlags.Static | BindingFlags.NonPublic)) { priority = 800 });
+                m, new HarmonyMethod(typeof(Aside).GetMethod("Held", BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.First });
             said = "";
             return true;
         }

@@ -28,7 +28,7 @@ namespace WarmStartHarmony
         {
             this.named = named;
             first = new Dictionary<string, int>(anyCase
-                ? (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase
+                ? StringComparer.OrdinalIgnoreCase
                 : StringComparer.Ordinal);
             folders = withFolders ? new Dictionary<string, int>(StringComparer.Ordinal) : null;
         }
@@ -107,11 +107,11 @@ namespace WarmStartHarmony
 
         struct Mine { public bool Checking; public object Found; public bool Yes; public string What, Name; }
 
-        static readonly Table<GameObject> models = new Table<GameObject>(g => g == null ? (string)null : g.name, false, true);
+        static readonly Table<GameObject> models = new Table<GameObject>(g => g == null ? null : g.name, false, true);
         static readonly Table<AudioClip> sounds = new Table<AudioClip>(a => a == null ? null : a.name, false, false);
         // pictures are matched by name in any case
         static readonly Table<GameDatabase.TextureInfo> pictures =
-            new Table<GameDatabase.TextureInfo>(t => t == null ? (string)null : t.name, true, false);
+            new Table<GameDatabase.TextureInfo>(t => t == null ? null : t.name, true, false);
 
         static bool broken;
         /// <summary>Every look-up checked against the game's own walk (tablecheck = all).</summary>
