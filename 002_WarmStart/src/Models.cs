@@ -121,7 +121,7 @@ namespace WarmStart
                 // SliceMs is in milliseconds, and Slice is in seconds. With SliceMs at 50, until
                 // is start + 0.05 × Frequency ticks. Without SliceMs, each Step reads for up to
                 // 0.16 s.
-                long until = start + (long)(((Warm.SliceMs != null ? Warm.SliceMs.Value / 1000d : Slice))
+                long until = start + (long)((Warm.SliceMs != null ? Warm.SliceMs.Value / 1000d : Slice)
                     * Stopwatch.Frequency);
                 object[] arg = new object[1];
                 while (at < files.Count && Stopwatch.GetTimestamp() < until)
@@ -129,9 +129,7 @@ namespace WarmStart
                     UrlDir.UrlFile f = files[at];
                     // Checked again for each file, because the game may have read this model after
                     // the list was made. The database check keeps two copies from being added.
-                    if (theirs.Contains(f.url) || db.ExistsModel(f.url)) // checked again: no two copies
-                    { }
-                    else
+                    if (!theirs.Contains(f.url) && !db.ExistsModel(f.url))
                     {
                         // the log line is this reading's own, and is not taken for the game's
                         mine = true;
