@@ -23,7 +23,7 @@ namespace WarmStartHarmony
 	{
 		private const string Id = "warmstart.icons";
 
-		private const int Trusted = 1, Never = -1;
+		private const int Trusted = 2, Never = -1;
 		private const int Again = 16;
 
 		private static bool broken, all, inside;
@@ -149,8 +149,8 @@ namespace WarmStartHarmony
 				if (Stamp(assembly) != fields[2] || fields[2].Length == 0) continue;
 				var type = assembly.GetType(fields[3], false);
 				if (type == null) continue;
-				// a kind recalled as trusted starts out fully trusted at 2
-				kinds[type] = fields[0] == "trusted" ? 2 : Never;
+				// a kind recalled as trusted starts out fully trusted
+				kinds[type] = fields[0] == "trusted" ? Trusted : Never;
 				fromBefore++;
 			}
 		}
@@ -168,7 +168,7 @@ namespace WarmStartHarmony
 			}
 			var lines = new List<string>();
 			foreach (var pair in kinds)
-				if (pair.Value == 2 || pair.Value == Never)
+				if (pair.Value == Trusted || pair.Value == Never)
 				{
 					var stamp = Stamp(pair.Key.Assembly);
 					if (stamp.Length == 0 || string.IsNullOrEmpty(pair.Key.FullName)) continue;
@@ -316,7 +316,7 @@ namespace WarmStartHarmony
 					return Never;
 				}
 				if (!theirs.Contains(t)) theirs.Add(t);
-				if (k < 2) visible = false;
+				if (k < Trusted) visible = false;
 			}
 			// Copy adds at most one Highlighter, so a root with more is copied whole
 			if (highlighters > 1) belowOnly = false;
@@ -540,7 +540,7 @@ namespace WarmStartHarmony
 			var r = t.gameObject.GetComponent<Renderer>();
 			if (r != null)
 			{
-				var m = r.materials;   // the copies Unity hands for asking
+				_ = r.materials;   // the copies Unity hands for asking
 			}
 			for (var i = 0; i < t.childCount; i++) OwnMaterials(t.GetChild(i));
 		}
@@ -638,7 +638,7 @@ namespace WarmStartHarmony
 		private static string Differ(Component x, Component y, Transform ax, Transform bx)
 		{
 			// the caller has checked that both are of one type, so the casts hold
-			if (x is Behaviour enabled && enabled.enabled != ((Behaviour)y).enabled) return "is switched otherwise";
+			if (x is Behaviour behaviour && behaviour.enabled != ((Behaviour)y).enabled) return "is switched otherwise";
 			if (x is MeshFilter filter && filter.sharedMesh != ((MeshFilter)y).sharedMesh) return "has another mesh";
 			if (x is Renderer looks)
 			{
